@@ -221,6 +221,17 @@ namespace ValhallaArsenal
             return _dot;
         }
 
+        /// Soft round particle on the additive or the alpha-blended particle shader, made once each.
+        internal static Material ParticleMaterial(bool additive)
+        {
+            var cached = additive ? _particleAdd : _particleAlpha;
+            if (cached) return cached;
+            var sh = Shader.Find(additive ? "Legacy Shaders/Particles/Additive" : "Legacy Shaders/Particles/Alpha Blended");
+            var mat = new Material(sh ? sh : Shader.Find("Sprites/Default")) { mainTexture = SoftDot() };
+            if (additive) _particleAdd = mat; else _particleAlpha = mat;
+            return mat;
+        }
+
         internal static AudioClip Clip(string name) { return Clip(name, 0); }
 
         /// `maxLen` > 0 keeps only the first `maxLen` seconds (with a small fade).
