@@ -97,7 +97,7 @@ internal static class PoseCommand
                 if (c == null) { args.Context.AddString("Unknown setting.\n" + PoseCfg.List()); return; }
                 // Numbers are read with the invariant culture, so a decimal point works whatever
                 // the system locale; a comma-decimal value fails.
-                float N(int i) => float.Parse(args[i], System.Globalization.CultureInfo.InvariantCulture);
+                float N(int i) => float.Parse(args[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
                 try
                 {
                     // A missing argument or bad number throws here and the catch prints the usage
