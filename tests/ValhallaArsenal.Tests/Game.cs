@@ -16,6 +16,9 @@ public sealed class Game : IDisposable
     public static readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "valhalla-arsenal-tests-" + Environment.ProcessId);
     public static string LoadLog { get; private set; }
 
+    /// <summary>What the newest world printed while it was built.</summary>
+    public static string LastStart { get; private set; }
+
     private readonly StringWriter _out = new();
     private readonly TextWriter _was = System.Console.Out;
 
@@ -29,6 +32,7 @@ public sealed class Game : IDisposable
             LoadLog = _out.ToString();
         }
         else World = World.Start();
+        LastStart = _out.ToString();
         Host = new Host(World, _out);
     }
 
