@@ -31,8 +31,8 @@ public sealed class Host
         if (a.Length == 0) return;
         switch (a[0])
         {
-            case "hold" when a.Length == 3 && ZInput.TryGetKey(a[1], out var key) && int.TryParse(a[2], out var n):
-                Frames(n, key);
+            case "hold" when a.Length >= 3 && int.TryParse(a[a.Length - 1], out var n) && Keys(a.Skip(1).Take(a.Length - 2), out var keys):
+                Frames(n, keys);
                 return;
             case "press" when a.Length == 2 && ZInput.TryGetKey(a[1], out var key):
                 Frames(1, key);
@@ -54,6 +54,12 @@ public sealed class Host
                 break;
         }
         Frames(1);
+    }
+
+    private static bool Keys(IEnumerable<string> names, out KeyCode[] keys)
+    {
+        keys = names.Select(k => ZInput.TryGetKey(k, out var key) ? key : KeyCode.None).ToArray();
+        return !keys.Contains(KeyCode.None);
     }
 
     private void Equip(string name)

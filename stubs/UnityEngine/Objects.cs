@@ -323,7 +323,8 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
+        internal static double _time;
+        public static float time => (float)_time;
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
         public static int frameCount { get; internal set; }
@@ -345,7 +346,7 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.fixedDeltaTime = deltaTime;
-            Time.time += deltaTime;
+            Time._time += deltaTime;
             Time.frameCount++;
             var live = GameObject.Live.ToArray().Where(g => g.activeInHierarchy)
                 .SelectMany(g => g._components).OfType<MonoBehaviour>()

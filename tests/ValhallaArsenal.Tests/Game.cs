@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using UnityEngine;
 using ValhallaArsenal.Example;
 using Xunit;
 
@@ -47,6 +49,16 @@ public sealed class Game : IDisposable
         foreach (var l in lines) Host.Run(l);
         return _out.ToString().Substring(start);
     }
+
+    /// <summary>The guns given, one equipped and reloaded.</summary>
+    public string Armed(string gun) => Run("gunsgive", "equip " + gun, "press R", "wait 200");
+
+    public int Mag => GunController.Mag(Player.GetCurrentWeapon());
+
+    public int Count(string item) => Player.GetInventory().CountItems(item);
+
+    /// <summary>The live objects of that name.</summary>
+    public static Transform[] Named(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == name).ToArray();
 
     public void Dispose() => System.Console.SetOut(_was);
 }
