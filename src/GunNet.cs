@@ -110,7 +110,7 @@ namespace ValhallaArsenal
 
             // A null gun or missing player still has the whole package read before the handler
             // returns.
-            GunDef g = GunDefs.ByIndex(pkg.ReadInt());
+            GunDef g = GunDefs.ByIndex(pkg.ReadByte());
             Vector3 end = pkg.ReadVector3();
             bool hit = pkg.ReadBool();
             Vector3 normal = pkg.ReadVector3();
