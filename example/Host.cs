@@ -43,6 +43,14 @@ public sealed class Host
             case "look" when a.Length == 2 && float.TryParse(a[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var pitch):
                 World.Player.m_lookPitch = -pitch;
                 break;
+            case "replay" when a.Length == 1:
+                // Each peer does what it was sent: the calls come back as that peer's own.
+                var rpc = ZRoutedRpc.instance;
+                var sent = rpc.m_sent.ToArray();
+                rpc.m_sent.Clear();
+                foreach (var (peer, method, args) in sent) rpc.Receive(peer, method, args);
+                _out.WriteLine($"Replayed {sent.Length} calls from the peers");
+                break;
             case "equip" when a.Length > 1:
                 Equip(string.Join(" ", a.Skip(1)));
                 break;

@@ -163,14 +163,17 @@ public sealed class World
             t.localPosition = new Vector3(x, y, z);
             return t;
         }
-        var hips = Bone("Hips", go.transform, 0f, 1f, 0f);
-        var chest = Bone("Spine2", Bone("Spine1", Bone("Spine", hips, 0f, 0.12f, 0f), 0f, 0.14f, 0f), 0f, 0.14f, 0f);
+        // The skeleton hangs under an animator that holds it in its pose, the eye beside it.
+        var visual = Bone("Visual", go.transform, 0f, 0f, 0f);
+        visual.gameObject.AddComponent<Animator>();
+        var hips = Bone("Hips", visual, 0f, 1f, 0f);
+        var chest = Bone("Spine2", Bone("Spine1", Bone("Spine", hips, 0f, 0.1f, 0f), 0f, 0.12f, 0f), 0f, 0.12f, 0f);
         Transform right = null;
         foreach (var side in new[] { -1f, 1f })
         {
             var s = side < 0 ? "Left" : "Right";
-            var hand = Bone(s + "Hand", Bone(s + "ForeArm", Bone(s + "Arm", chest, 0.19f * side, 0.1f, 0f), 0.04f * side, -0.28f, 0.03f), 0f, -0.25f, 0.05f);
-            Bone(s + "HandMiddle1", hand, 0f, -0.08f, 0.01f);
+            var hand = Bone(s + "Hand", Bone(s + "ForeArm", Bone(s + "Arm", chest, 0.17f * side, 0.08f, 0f), 0.02f * side, -0.33f, 0.02f), 0f, -0.31f, 0.04f);
+            Bone(s + "HandMiddle1", hand, 0f, -0.09f, 0.01f);
             if (side > 0) right = hand;
         }
         go.AddComponent<ZNetView>();

@@ -354,8 +354,13 @@ namespace UnityEngine
                 .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ThenBy(b => b._order)
                 .ToArray();
             foreach (var step in new[] { "FixedUpdate", "Update", "LateUpdate" })
+            {
+                if (step == "LateUpdate")
+                    foreach (var a in Object.FindObjectsOfType<Animator>())
+                        if (a.enabled) a.Evaluate();
                 foreach (var b in live)
                     if (b && b.enabled && b.gameObject.activeInHierarchy) Send(b, step);
+            }
             Event.current = new Event { type = EventType.Repaint };
             GUI.Drawn.Clear();
             foreach (var b in live)

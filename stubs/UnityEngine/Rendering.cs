@@ -262,10 +262,27 @@ namespace UnityEngine
         public void Render() { }
     }
 
+    /// <summary>
+    /// Plays one still clip: each frame, between Update and LateUpdate, the bones under it are set
+    /// back to the pose they had when it first played.
+    /// </summary>
     public class Animator : Behaviour
     {
         internal readonly Dictionary<HumanBodyBones, Transform> Bones = new Dictionary<HumanBodyBones, Transform>();
+        private List<(Transform Bone, Vector3 Pos, Quaternion Rot)> _pose;
         public bool isHuman => Bones.Count > 0;
         public Transform GetBoneTransform(HumanBodyBones bone) => Bones.TryGetValue(bone, out var t) ? t : null;
+
+        internal void Evaluate()
+        {
+            _pose ??= GetComponentsInChildren<Transform>(true).Where(t => t != transform)
+                .Select(t => (t, t.localPosition, t.localRotation)).ToList();
+            foreach (var (bone, pos, rot) in _pose)
+                if (bone)
+                {
+                    bone.localPosition = pos;
+                    bone.localRotation = rot;
+                }
+        }
     }
 }

@@ -61,13 +61,8 @@ public class ZRoutedRpc
         if (targetPeerID == 0 || targetPeerID == ZNet.GetUID()) Deliver(ZNet.GetUID(), methodName, new ZPackage(args.GetArray()));
     }
 
-    /// <summary>A call arriving from a peer: the arguments are serialized, then read back as the handler takes them.</summary>
-    public void Receive(long sender, string methodName, params object[] parameters)
-    {
-        var args = new ZPackage();
-        foreach (var p in parameters) args.WriteObject(p);
-        Deliver(sender, methodName, new ZPackage(args.GetArray()));
-    }
+    /// <summary>A call arriving from a peer, its arguments serialized as they were sent.</summary>
+    public void Receive(long sender, string methodName, ZPackage args) => Deliver(sender, methodName, new ZPackage(args.GetArray()));
 
     private void Deliver(long sender, string methodName, ZPackage args)
     {

@@ -44,7 +44,7 @@ public class RifleTests
         Assert.Equal(1000f, far.GetHealth());
         var near = Wall(150f);
         float d = 149.5f - g.World.Camera.transform.position.z;
-        var shot = g.Run("wait 10", "hold Block Attack 1");
+        var shot = g.Run("hold Block 12", "hold Block Attack 1");
         Assert.True(near.GetHealth() < 1000f, shot);
         Assert.Equal(34f * Mathf.Lerp(1f, 0.5f, (d - 104f) / 156f), 1000f - near.GetHealth(), 1);
     }

@@ -57,8 +57,8 @@ public class RpgTests
         }
         Vector3 V(int i) => (path[i + 1] - path[i]) * 60f;
         Assert.Equal(85f * 0.7f, V(1).magnitude, 0.1f);
-        Assert.InRange(V(62).magnitude, 85f * 1.3f, 85f * 1.3f + 1.01f);
-        Assert.Equal(-9.81f / 4f, (V(74).y - V(62).y) * 5f, 1);
+        Assert.InRange(V(60).magnitude, 85f * 1.3f, 85f * 1.3f + 1.01f);
+        Assert.Equal(-9.81f / 4f, (V(70).y - V(60).y) * 6f, 1);
         Assert.True(Vector3.Angle(rocket.forward, V(path.Count - 3)) < 1f);
         var blast = Game.Named("FPVExplosion").Single().position;
         Assert.True(blast.y < 0f && blast.z > Example.World.ShoreZ, blast.ToString());
