@@ -60,5 +60,8 @@ public sealed class Game : IDisposable
     /// <summary>The live objects of that name.</summary>
     public static Transform[] Named(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == name).ToArray();
 
+    /// <summary>All this game has printed.</summary>
+    public string Output => _out.ToString();
+
     public void Dispose() => System.Console.SetOut(_was);
 }
