@@ -37,11 +37,9 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = meta;
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
         }
-        public BepInPlugin Info { get; }
         public ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -51,12 +49,12 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
-        public string SourceName { get; }
+        private readonly string _source;
+        public ManualLogSource(string sourceName) => _source = sourceName;
         public void LogInfo(object data) => Log("Info   ", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error  ", data);
-        private void Log(string level, object data) => System.Console.WriteLine($"[{level}:{SourceName}] {data}");
+        private void Log(string level, object data) => System.Console.WriteLine($"[{level}:{_source}] {data}");
     }
 }
 

@@ -29,7 +29,7 @@ namespace UnityEngine
 
     public class GUIStyleState
     {
-        public Color textColor { get; set; } = Color.black;
+        public Color textColor { get; set; } = new Color(0, 0, 0);
     }
 
     public class GUIStyle

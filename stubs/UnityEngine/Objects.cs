@@ -327,7 +327,6 @@ namespace UnityEngine
         public static float time => (float)_time;
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>
@@ -347,7 +346,6 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.fixedDeltaTime = deltaTime;
             Time._time += deltaTime;
-            Time.frameCount++;
             var live = GameObject.Live.ToArray().Where(g => g.activeInHierarchy)
                 .SelectMany(g => g._components).OfType<MonoBehaviour>()
                 .Where(b => b._awoken)

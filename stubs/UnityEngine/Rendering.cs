@@ -112,7 +112,6 @@ namespace UnityEngine
         public Color startColor { get; set; }
         public Color endColor { get; set; }
         public void SetPosition(int i, Vector3 p) => _positions[i] = p;
-        public Vector3 GetPosition(int i) => _positions[i];
     }
 
     public class Shader : Object
@@ -142,7 +141,6 @@ namespace UnityEngine
         public void SetInt(string name, int v) => _floats[name] = v;
         public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
     }
 
     public class Texture : Object

@@ -97,7 +97,6 @@ public class ZPackage
 
     public void Write(byte v) => m_writer.Write(v);
     public void Write(int v) => m_writer.Write(v);
-    public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
     public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v);
@@ -112,7 +111,6 @@ public class ZPackage
 
     public byte ReadByte() => m_reader.ReadByte();
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
@@ -125,7 +123,6 @@ public class ZPackage
         {
             case byte b: Write(b); break;
             case int i: Write(i); break;
-            case long l: Write(l); break;
             case float f: Write(f); break;
             case bool b: Write(b); break;
             case string s: Write(s); break;
@@ -136,7 +133,7 @@ public class ZPackage
     }
 
     internal object ReadObject(Type t) =>
-        t == typeof(byte) ? ReadByte() : t == typeof(int) ? ReadInt() : t == typeof(long) ? ReadLong()
+        t == typeof(byte) ? ReadByte() : t == typeof(int) ? ReadInt()
         : t == typeof(float) ? ReadSingle() : t == typeof(bool) ? ReadBool() : t == typeof(string) ? ReadString()
         : t == typeof(Vector3) ? ReadVector3() : t == typeof(ZPackage) ? (object)ReadPackage()
         : throw new ArgumentException("Cannot receive " + t);

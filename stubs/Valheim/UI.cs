@@ -60,15 +60,9 @@ public class Terminal : MonoBehaviour
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
-            Command = command;
-            Description = description;
-            IsCheat = isCheat;
             m_action = action;
             commands[command.ToLowerInvariant()] = this;
         }
-        public string Command { get; }
-        public string Description { get; }
-        public bool IsCheat { get; }
         public void RunAction(ConsoleEventArgs args) => m_action(args);
     }
 
