@@ -355,6 +355,15 @@ namespace UnityEngine
         }
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
+
+        /// <summary>The box around this box's eight corners taken through m.</summary>
+        internal Bounds TransformedBy(Matrix4x4 m)
+        {
+            var b = new Bounds(m.MultiplyPoint3x4(center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(m.MultiplyPoint3x4(center + Vector3.Scale(extents, new Vector3(i & 1, (i >> 1) & 1, (i >> 2) & 1) * 2 - Vector3.one)));
+            return b;
+        }
     }
 
     public struct Rect

@@ -51,14 +51,14 @@ namespace UnityEngine
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            var go = Clone(original, null, new Dictionary<Object, Object>(), t => t.SetPositionAndRotation(position, rotation));
+            var go = Clone(original, t => t.SetPositionAndRotation(position, rotation));
             Engine.AwakeTree(go);
             return go;
         }
 
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
         {
-            var go = Clone(original, null, new Dictionary<Object, Object>(), null);
+            var go = Clone(original, null);
             if (parent) go.transform.SetParent(parent, worldPositionStays);
             Engine.AwakeTree(go);
             return go;
@@ -66,9 +66,10 @@ namespace UnityEngine
 
         // Copies the hierarchy first, then each component's saved fields (public ones and those behind
         // properties), pointing references inside the copied hierarchy at their copies.
-        private static GameObject Clone(GameObject src, Transform parent, Dictionary<Object, Object> map, Action<Transform> place)
+        private static GameObject Clone(GameObject src, Action<Transform> place)
         {
-            var root = CopyTree(src, parent, map);
+            var map = new Dictionary<Object, Object>();
+            var root = CopyTree(src, null, map);
             place?.Invoke(root.transform);
             foreach (var kv in map)
             {

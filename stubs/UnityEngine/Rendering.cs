@@ -85,13 +85,7 @@ namespace UnityEngine
             get
             {
                 var mesh = GetComponent<MeshFilter>()?.sharedMesh;
-                if (!mesh) return new Bounds(transform.position, Vector3.zero);
-                var m = transform.localToWorldMatrix;
-                var mb = mesh.bounds;
-                var b = new Bounds(m.MultiplyPoint3x4(mb.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(m.MultiplyPoint3x4(mb.center + Vector3.Scale(mb.extents, new Vector3(i & 1, (i >> 1) & 1, (i >> 2) & 1) * 2 - Vector3.one)));
-                return b;
+                return mesh ? mesh.bounds.TransformedBy(transform.localToWorldMatrix) : new Bounds(transform.position, Vector3.zero);
             }
         }
     }
