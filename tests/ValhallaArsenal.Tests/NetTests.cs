@@ -87,6 +87,7 @@ public class NetTests
         using var g = new Game();
         g.Armed("RPG-7");
         var creature = (Character)g.World.Spawn("creature", 40);
+        var yaw = g.Player.m_lookYaw;
         g.Run("hold Block 12", "hold Block Attack 1", "wait 60");
         Assert.Empty(ZRoutedRpc.instance.m_sent);
         Assert.Single(Game.Named("FPVExplosion"));
@@ -94,6 +95,8 @@ public class NetTests
 
         g.Run("press R", "wait 200");
         Peer(g, -3f, null);
+        // The first rocket's recoil turned the player by a random amount.
+        g.Player.m_lookYaw = yaw;
         g.Run("look 0", "hold Block 12", "hold Block Attack 1", "wait 60");
         Assert.Equal(new[] { "Guns_Rocket", "Guns_Boom" }, ZRoutedRpc.instance.m_sent.Select(s => s.Method).Where(m => m != "Guns_Sfx"));
         hurt = creature.GetHealth();
