@@ -121,8 +121,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -184,7 +182,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            var size = type == PrimitiveType.Cube ? Vector3.one : type == PrimitiveType.Sphere ? Vector3.one : new Vector3(1, 2, 1);
+            var size = type == PrimitiveType.Cube ? Vector3.one : new Vector3(1, 2, 1);
             go.AddComponent<MeshFilter>().sharedMesh = Mesh.Box(size);
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             go.AddComponent<BoxCollider>().size = size;
@@ -211,7 +209,6 @@ namespace UnityEngine
         internal virtual void OnAttached() { }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
@@ -263,8 +260,6 @@ namespace UnityEngine
         public Transform GetChild(int i) => _children[i];
         public Transform Find(string n) => _children.FirstOrDefault(c => c.name == n);
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {

@@ -6,7 +6,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { Impulse }
 
     public struct RaycastHit
     {
@@ -106,13 +106,8 @@ namespace UnityEngine
             var d = Vector3.Distance(transform.position, at);
             if (radius > 0f && d > radius) return;
             var f = to.normalized * force * (radius > 0f ? 1f - d / radius : 1f);
-            linearVelocity += mode switch
-            {
-                ForceMode.Impulse => f / mass,
-                ForceMode.VelocityChange => f,
-                ForceMode.Force => f / mass * Time.fixedDeltaTime,
-                _ => f * Time.fixedDeltaTime,
-            };
+            // An impulse, the only mode src/ pushes with.
+            linearVelocity += f / mass;
         }
     }
 

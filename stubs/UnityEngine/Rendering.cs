@@ -14,7 +14,7 @@ namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Capsule, Cylinder, Cube }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf }
@@ -203,11 +203,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public static class ImageConversion
@@ -256,14 +253,14 @@ namespace UnityEngine
 
     /// <summary>
     /// Plays one still clip: each frame, between Update and LateUpdate, the bones under it are set
-    /// back to the pose they had when it first played.
+    /// back to the pose they had when it first played. Its skeletons are not humanoid: bones are
+    /// found by their names.
     /// </summary>
     public class Animator : Behaviour
     {
-        internal readonly Dictionary<HumanBodyBones, Transform> Bones = new Dictionary<HumanBodyBones, Transform>();
         private List<(Transform Bone, Vector3 Pos, Quaternion Rot)> _pose;
-        public bool isHuman => Bones.Count > 0;
-        public Transform GetBoneTransform(HumanBodyBones bone) => Bones.TryGetValue(bone, out var t) ? t : null;
+        public bool isHuman => false;
+        public Transform GetBoneTransform(HumanBodyBones bone) => null;
 
         internal void Evaluate()
         {

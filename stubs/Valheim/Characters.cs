@@ -60,11 +60,9 @@ public class Character : MonoBehaviour, IDestructible
     public float m_swimDepth = 1.4f;
     public Vector3 m_currentVel;
     protected bool m_crouchToggled;
-    protected ZNetView m_nview;
 
     protected virtual void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
         if (!m_eye) m_eye = transform;
     }
 

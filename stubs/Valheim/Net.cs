@@ -47,7 +47,6 @@ public class ZRoutedRpc
     /// <summary>Calls sent to peers: the peer, the method and the serialized arguments.</summary>
     public readonly List<(long Peer, string Method, ZPackage Args)> m_sent = new List<(long, string, ZPackage)>();
 
-    public void Register(string name, Action<long> f) => m_functions[name] = (new Type[0], (s, a) => f(s));
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (new[] { typeof(T) }, (s, a) => f(s, (T)a[0]));
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (new[] { typeof(T), typeof(U) }, (s, a) => f(s, (T)a[0], (U)a[1]));
 
@@ -73,7 +72,7 @@ public class ZRoutedRpc
     }
 }
 
-/// <summary>Each value in its own width: a byte as one byte, int and float four, bool one, Vector3 twelve, a string with its length.</summary>
+/// <summary>Each value in its own width: a byte as one byte, bool one, Vector3 twelve, a string with its length.</summary>
 public class ZPackage
 {
     private readonly MemoryStream m_stream = new MemoryStream();
@@ -93,11 +92,8 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
 
     public void Write(byte v) => m_writer.Write(v);
-    public void Write(int v) => m_writer.Write(v);
-    public void Write(float v) => m_writer.Write(v);
     public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v);
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
@@ -110,8 +106,6 @@ public class ZPackage
     }
 
     public byte ReadByte() => m_reader.ReadByte();
-    public int ReadInt() => m_reader.ReadInt32();
-    public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
@@ -121,10 +115,6 @@ public class ZPackage
     {
         switch (v)
         {
-            case byte b: Write(b); break;
-            case int i: Write(i); break;
-            case float f: Write(f); break;
-            case bool b: Write(b); break;
             case string s: Write(s); break;
             case Vector3 x: Write(x); break;
             case ZPackage p: Write(p); break;
@@ -133,9 +123,7 @@ public class ZPackage
     }
 
     internal object ReadObject(Type t) =>
-        t == typeof(byte) ? ReadByte() : t == typeof(int) ? ReadInt()
-        : t == typeof(float) ? ReadSingle() : t == typeof(bool) ? ReadBool() : t == typeof(string) ? ReadString()
-        : t == typeof(Vector3) ? ReadVector3() : t == typeof(ZPackage) ? (object)ReadPackage()
+        t == typeof(string) ? ReadString() : t == typeof(Vector3) ? ReadVector3() : t == typeof(ZPackage) ? (object)ReadPackage()
         : throw new ArgumentException("Cannot receive " + t);
 }
 
