@@ -129,7 +129,7 @@ namespace ValhallaArsenal
                         var ns = ReadFloats((int)attrs["NORMAL"], out int nc);
                         for (int i = 0; i < n; i++) normals.Add(new Vector3(ns[i * nc], ns[i * nc + 1], -ns[i * nc + 2]));
                     }
-                    else for (int i = 0; i < n; i++) normals.Add(Vector3.up);
+                    else for (int i = 0; i < n; i++) normals.Add(Vector3.zero);
                     if (attrs["TEXCOORD_0"] != null)
                     {
                         var uv = ReadFloats((int)attrs["TEXCOORD_0"], out int uc);
@@ -149,6 +149,17 @@ namespace ValhallaArsenal
                     // Indices are offset by baseIdx since every primitive appends to one shared
                     // vertex list.
                     for (int i = 0; i < flipped.Length; i += 3) { flipped[i] = inds[i] + baseIdx; flipped[i + 1] = inds[i + 2] + baseIdx; flipped[i + 2] = inds[i + 1] + baseIdx; }
+                    if (attrs["NORMAL"] == null)
+                    {
+                        // Without a NORMAL attribute each vertex gets the normalized sum of the face
+                        // normals of the triangles that use it.
+                        for (int i = 0; i < flipped.Length; i += 3)
+                        {
+                            Vector3 a = verts[flipped[i]], face = Vector3.Cross(verts[flipped[i + 1]] - a, verts[flipped[i + 2]] - a);
+                            for (int k = 0; k < 3; k++) normals[flipped[i + k]] += face;
+                        }
+                        for (int i = baseIdx; i < verts.Count; i++) normals[i] = normals[i].normalized;
+                    }
                     submeshes.Add(flipped); matIndices.Add((int?)prim["material"] ?? -1);
                 }
                 var mesh = new Mesh { name = (string)meshDef["name"] ?? "mesh" + index };

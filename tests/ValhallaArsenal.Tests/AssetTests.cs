@@ -91,6 +91,8 @@ public class AssetTests
         Assert.Equal(new[] { 0, 2, 1 }, mesh.GetTriangles(0));
         Assert.All(mesh.vertices, v => Assert.Equal(-1f, v.z));
         Assert.All(mesh.normals, n => Assert.Equal(-1f, n.z));
+        var computed = GlbLoader.Load(Glb(Triangle.Replace("'NORMAL':1,", ""), TriangleBin), "flat").transform.Find("A").GetComponent<MeshFilter>().sharedMesh;
+        Assert.All(computed.normals, n => Assert.Equal(new Vector3(0, 0, -1), n));
         Assert.Equal(0.75f, mesh.uv[2].y);
         var m = root.transform.Find("M");
         Assert.Equal(new Vector3(4, 5, -6), m.localPosition);
