@@ -20,10 +20,10 @@ namespace ValhallaArsenal
             // again on the next call.
             if (_built) return;
             // Guns come from the crossbow, falling back to the bow or the club.
-            var onPrefab = db.GetItemPrefab("CrossbowArbalest") ?? db.GetItemPrefab("Bow") ?? db.GetItemPrefab("Club");
+            var gunBase = db.GetItemPrefab("CrossbowArbalest") ?? db.GetItemPrefab("Bow") ?? db.GetItemPrefab("Club");
             // Ammo always needs Club; without it nothing is built, even if a gun base exists.
-            var onArrow = db.GetItemPrefab("Club");
-            if (!onPrefab || !onArrow)
+            var ammoBase = db.GetItemPrefab("Club");
+            if (!gunBase || !ammoBase)
             {
                 GunsPlugin.Error("Base prefabs not found, guns not created");
                 return;
@@ -32,7 +32,7 @@ namespace ValhallaArsenal
             {
                 foreach (var g in GunDefs.Guns)
                 {
-                    var go = Clone(onPrefab, g.Id);
+                    var go = Clone(gunBase, g.Id);
                     var icon = GunAssets.Icon(g.Id, () => GunAssets.NewModel(g.Model, null), new Vector3(-28f, 90f, 0f), new Color(0.25f, 0.25f, 0.27f));
                     var shared = SetupShared(go, g.Display, g.Desc, g.Weight, 1, icon);
                     // Attacks are cloned so changing reload and stamina does not change the
@@ -52,15 +52,14 @@ namespace ValhallaArsenal
                     shared.m_canBeReparied = false;
                     shared.m_animationState = ItemDrop.ItemData.AnimationState.Crossbow;
 
-                    var gunRot = Quaternion.Euler(0f, 0f, 90f);
-                    Dress(go, GunAssets.NewModel(g.Model, null), gunRot);
+                    Dress(go, GunAssets.NewModel(g.Model, null), Quaternion.Euler(0f, 0f, 90f));
                     // Added only after the whole gun is set up; a throw midway leaves earlier
                     // entries in place and _built false.
                     Prefabs[g.Id] = go;
                 }
                 foreach (var a in GunDefs.Ammo)
                 {
-                    var go = Clone(onArrow, a.Id);
+                    var go = Clone(ammoBase, a.Id);
                     var icon = GunAssets.Icon(a.Id, () => GunAssets.NewAmmoModel(a, null),
                         a.Rocket ? new Vector3(-30f, 90f, 0f) : new Vector3(-55f, 25f, 0f), new Color(0.85f, 0.65f, 0.3f));
                     var shared = SetupShared(go, a.Display, a.Desc, a.Weight, a.Stack, icon);
@@ -229,10 +228,10 @@ namespace ValhallaArsenal
             {
                 var station = recipe ? recipe.m_craftingStation : null;
                 if (!station) continue;
-                string obj = station.name.ToLowerInvariant();
+                string stationName = station.name.ToLowerInvariant();
                 // Stations are found only through existing recipes; the substring test means
                 // "forge" can match a longer name, and the first match wins.
-                if (obj == wanted || obj == "piece_" + wanted || obj.Contains(wanted))
+                if (stationName == wanted || stationName == "piece_" + wanted || stationName.Contains(wanted))
                     return station;
             }
             GunsPlugin.Warn("Crafting station '" + name + "' not found, recipe is craftable anywhere");
