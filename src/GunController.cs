@@ -55,7 +55,7 @@ internal class GunController : MonoBehaviour
     }
 
     private static bool UiBlocks(Player p) =>
-        ((bool)InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || Minimap.IsOpen()
+        (InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || Minimap.IsOpen()
          || TextInput.IsVisible() || StoreGui.IsVisible() || Hud.IsPieceSelectionVisible() || Hud.InRadial()
          || (Chat.instance && Chat.instance.HasFocus())
          || p.InPlaceMode() || p.IsDead() || p.IsSleeping() || p.InCutscene());
@@ -139,12 +139,12 @@ internal class GunController : MonoBehaviour
         var nv = p.GetComponent<ZNetView>();
         if (!nv || !nv.IsValid()) return;
         var zdo = nv.GetZDO();
-        if (zdo.GetBool("guns_aim", false) != GunPose.LocalAim) zdo.Set("guns_aim", GunPose.LocalAim);
+        if (zdo.GetBool(GunPose.ZdoAim, false) != GunPose.LocalAim) zdo.Set(GunPose.ZdoAim, GunPose.LocalAim);
         // Pitch changes under 1 degree and reload progress under 0.02 are not resent.
-        if (Mathf.Abs(zdo.GetFloat("guns_pitch", 0f) - GunPose.LocalPitch) > 1f) zdo.Set("guns_pitch", GunPose.LocalPitch);
+        if (Mathf.Abs(zdo.GetFloat(GunPose.ZdoPitch, 0f) - GunPose.LocalPitch) > 1f) zdo.Set(GunPose.ZdoPitch, GunPose.LocalPitch);
         var rel = GunPose.LocalReload;
-        if (Mathf.Abs(zdo.GetFloat("guns_rel", -1f) - rel) > 0.02f) zdo.Set("guns_rel", rel);
-        if (zdo.GetBool("guns_loaded", true) != GunPose.LocalLoaded) zdo.Set("guns_loaded", GunPose.LocalLoaded);
+        if (Mathf.Abs(zdo.GetFloat(GunPose.ZdoReload, -1f) - rel) > 0.02f) zdo.Set(GunPose.ZdoReload, rel);
+        if (zdo.GetBool(GunPose.ZdoLoaded, true) != GunPose.LocalLoaded) zdo.Set(GunPose.ZdoLoaded, GunPose.LocalLoaded);
     }
 
     // ---------- firing ----------
@@ -162,7 +162,7 @@ internal class GunController : MonoBehaviour
 
         var pose = GunPose.Of(p);
         var muzzle = pose ? pose.MuzzlePos : p.m_eye.position + p.transform.forward * 0.6f;
-        var fwd = pose ? pose.GunRotation : p.transform.rotation;               // +Z toward barrel
+        var gunRot = pose ? pose.GunRotation : p.transform.rotation;               // +Z toward barrel
         var look = GameCamera.instance ? GameCamera.instance.transform : p.m_eye;
 
         // Spread blends from hip to aimed value by aim weight; moving adds up to 1.2 degrees (0.48
@@ -192,9 +192,9 @@ internal class GunController : MonoBehaviour
             var tracerEnd = hitThing ? h.point : look.position + dir * gun.Range;
             if (hitThing) Damage(p, gun, h, dir);
             bool tracer = UnityEngine.Random.value < Cfg.TracerChance.Value;
-            GunFx.Shot(gun, muzzle, fwd, tracerEnd, hitThing, hitThing ? h.normal : -dir, tracer);
+            GunFx.Shot(gun, muzzle, gunRot, tracerEnd, hitThing, hitThing ? h.normal : -dir, tracer);
             // The casing is placed 0.45 m behind the muzzle along the barrel.
-            GunFx.Casing(muzzle - fwd * Vector3.forward * 0.45f, fwd);    // ejection port
+            GunFx.Casing(muzzle - gunRot * Vector3.forward * 0.45f, gunRot);    // ejection port
             GunNet.SendShot(gun, tracerEnd, hitThing, hitThing ? h.normal : -dir, tracer);
         }
 
@@ -359,8 +359,8 @@ internal class GunController : MonoBehaviour
         }
         var p = Player.m_localPlayer;
         int mag = Mag(_item), ammo = AmmoCount(p, _gun);
-        float pw = Screen.width, sh = Screen.height;
-        var r = new Rect(pw - 420 * k, sh - 210 * k, 380 * k, 60 * k);
+        float sw = Screen.width, sh = Screen.height;
+        var r = new Rect(sw - 420 * k, sh - 210 * k, 380 * k, 60 * k);
         Shadow(r, $"{mag} / {ammo}", _big, mag == 0 ? new Color(1f, 0.4f, 0.3f) : Color.white);
         Shadow(new Rect(r.x, r.y - 34 * k, r.width, 30 * k), _gun.Display, _small, new Color(1f, 0.85f, 0.6f));
 
@@ -377,7 +377,7 @@ internal class GunController : MonoBehaviour
         // the GUI matrix restored after each.
         if (Time.time - _hitMarker < 0.15f)
         {
-            float cx = pw / 2, cy = sh / 2, s = 9 * k, len = 7 * k;
+            float cx = sw / 2, cy = sh / 2, s = 9 * k, len = 7 * k;
             var m = GUI.matrix; GUI.color = new Color(1, 1, 1, 0.9f);
             foreach (var a in new[] { 45f, 135f, 225f, 315f })
             {
