@@ -120,9 +120,9 @@ namespace ValhallaArsenal
             }
             GunsPlugin.Log("Vanilla explosion candidates: " + string.Join(", ", names));
             // Names are tried in the order of the list; the first one present wins.
-            foreach (var want2 in prefer)
+            foreach (var preferred in prefer)
             {
-                string found = names.Find(s => s.Equals(want2, System.StringComparison.OrdinalIgnoreCase));
+                string found = names.Find(s => s.Equals(preferred, System.StringComparison.OrdinalIgnoreCase));
                 if (found != null) { _vanilla = ZNetScene.instance.GetPrefab(found); break; }
             }
             if (!_vanilla)
@@ -255,7 +255,7 @@ namespace ValhallaArsenal
             main.startColor = new ParticleSystem.MinMaxGradient(new Color(0.12f, 0.11f, 0.1f, 0.85f), new Color(0.3f, 0.28f, 0.26f, 0.75f));
             main.gravityModifier = -0.05f;
             // A random full-turn rotation (0 to 2π) keeps the puffs from looking alike.
-            main.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.2831855f);
+            main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
             var shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Hemisphere;
             shape.radius = 0.8f;

@@ -184,10 +184,10 @@ namespace ValhallaArsenal
             // Size in local units; with the 0.011 by 0.02 scale the box matches the cylinder's
             // 2-unit height.
             col.size = new Vector3(1, 2, 1);
-            var brass = LayerMask.NameToLayer("item");
+            var itemLayer = LayerMask.NameToLayer("item");
             // The item layer is used only if it exists; otherwise the casing keeps the default
             // layer.
-            if (brass >= 0) go.layer = brass;
+            if (itemLayer >= 0) go.layer = itemLayer;
 
             var rb = go.AddComponent<Rigidbody>();
             rb.mass = 0.01f;
