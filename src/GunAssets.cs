@@ -469,7 +469,7 @@ namespace ValhallaArsenal
                 cam.clearFlags = CameraClearFlags.SolidColor;
                 cam.backgroundColor = new Color(0, 0, 0, 0);
                 // A mask with only bit 31 set.
-                cam.cullingMask = -2147483648; // layer 31 only
+                cam.cullingMask = 1 << 31; // layer 31 only
                 cam.orthographic = true;
                 // 8% margin around the larger half-extent; the camera looks along +Z from outside
                 // the bounds.
@@ -479,7 +479,7 @@ namespace ValhallaArsenal
                 cam.farClipPlane = b.extents.magnitude * 2f + 2f;
                 lightGo = new GameObject("GunIconLight");
                 var lt = lightGo.AddComponent<Light>();
-                lt.type = LightType.Directional; lt.intensity = 1.4f; lt.cullingMask = -2147483648;
+                lt.type = LightType.Directional; lt.intensity = 1.4f; lt.cullingMask = 1 << 31;
                 lightGo.transform.rotation = Quaternion.Euler(40, 30, 0);
                 rt = RenderTexture.GetTemporary(S, S, 24, RenderTextureFormat.ARGB32);
                 cam.targetTexture = rt;

@@ -176,7 +176,7 @@ namespace ValhallaArsenal
             _spine1 = FindBone(HumanBodyBones.Spine, new[] { "Spine", "Spine1" });
             _spine2 = FindBone(HumanBodyBones.Chest, new[] { "Spine2", "Spine1", "Chest" });
             // Falls back to UpperChest only on humanoid rigs when no chest bone was found.
-            if (!_spine2 & human)
+            if (!_spine2 && human)
             {
                 _spine2 = anim.GetBoneTransform(HumanBodyBones.UpperChest);
             }
